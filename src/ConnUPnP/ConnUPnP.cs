@@ -21,6 +21,10 @@ namespace Ixledor.UPnp
 
         static void Main(string[] args) 
         {
+            log4net.Config.BasicConfigurator.Configure(log4net.LogManager.GetRepository(typeof(ConnUPnP).Assembly));
+            Start(args.Length > 0 ? args[0] : "127.0.0.1", new NatUpnpCallbacks(), args.Length > 1 ? args[1] : null);
+            System.Console.ReadLine();
+            Stop();
         }
 
         public static void Stop()
@@ -293,7 +297,7 @@ namespace Ixledor.UPnp
         /// </summary>
         private static void startSearchForNextHopUpnp()
         {
-            if (DateTime.Now.Subtract(timeLastNextHopSearch) > new System.TimeSpan(0, 30, 0))
+            if (nextHopIpAddress != null && DateTime.Now.Subtract(timeLastNextHopSearch) > new System.TimeSpan(0, 30, 0))
             {
                 System.Console.WriteLine("startSearchForNextHopUpnp:start");
                 //  look for a upnp device with the published nat device address
