@@ -49,7 +49,7 @@ namespace Ixledor.UPnp.Tests
             XElement found = Description(Address);
             foreach (string deviceType in new[] { "InternetGatewayDevice", "WANDevice", "WANConnectionDevice" })
             {
-                found = found.Element(device + "deviceList") == null ? found.Element(device + "device") : found.Element(device + "deviceList").Element(device + "device");
+                found = (found.Element(device + "deviceList") ?? found).Element(device + "device");
                 Assert.Equal("urn:schemas-upnp-org:device:" + deviceType + ":1", (string)found.Element(device + "deviceType"));
             }
             Assert.Equal(ServiceType, (string)found.Element(device + "serviceList").Element(device + "service").Element(device + "serviceType"));
