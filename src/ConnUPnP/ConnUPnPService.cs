@@ -105,7 +105,7 @@ namespace Ixledor.UPnp
                     {
                         Console.WriteLine("Uptime is null");
                     }
-                    NewUptime = (UInt32)service.GetStateVariable("Uptime");
+                    NewUptime = (UInt32)(service.GetStateVariable("Uptime") ?? 0u);
                     return;
                 }
                 

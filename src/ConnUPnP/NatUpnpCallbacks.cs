@@ -10,6 +10,7 @@ namespace Ixledor.UPnp
 
         public override void AddPortMapping(string NewRemoteHost, ushort NewExternalPort, string NewProtocol, ushort NewInternalPort, string NewInternalClient, bool NewEnabled, string NewPortMappingDescription, uint NewLeaseDuration)
         {
+            bool added = false;
             try
             {
                 ConnUPnPService.log.Info("NatUpnpCallbacks:AddPortMapping(" + NewRemoteHost + "," + NewExternalPort.ToString() + "," + NewProtocol + "," + NewInternalPort.ToString() + "," + NewInternalClient + "," + NewEnabled.ToString() + "," + NewPortMappingDescription + "," + NewLeaseDuration.ToString() + ")");
@@ -18,6 +19,7 @@ namespace Ixledor.UPnp
                     System.Console.WriteLine("NatUpnpCallbacks:adding tcp entry");
                     if (WinPkLib.NAT.AddTcpPortMapping(NewRemoteHost, NewExternalPort, NewInternalPort, NewInternalClient, NewEnabled, (ulong)NewLeaseDuration))
                     {
+                        added = true;
                         ConnUPnPService.log.Info("NatUpnpCallbacks:added");
                         if (service != null)
                         {
@@ -31,6 +33,7 @@ namespace Ixledor.UPnp
                     ConnUPnPService.log.Info("NatUpnpCallbacks:adding udp entry");
                     if (WinPkLib.NAT.AddUdpPortMapping(NewRemoteHost, NewExternalPort, NewInternalPort, NewInternalClient, NewEnabled, (ulong)NewLeaseDuration))
                     {
+                        added = true;
                         ConnUPnPService.log.Info("NatUpnpCallbacks:added");
                         if (service != null)
                         {
@@ -71,6 +74,11 @@ namespace Ixledor.UPnp
             catch (Exception ex)
             {
                 log.Error(ex.ToString());
+            }
+
+            if (!added)
+            {
+                throw new Exception("NatUpnpCallbacks:port mapping not added");
             }
         }
 
@@ -263,6 +271,11 @@ namespace Ixledor.UPnp
                               new OpenSource.UPnP.UPnPArgument("NewLeaseDuration", NewLeaseDuration)
                             };
                     natService.InvokeSync("GetSpecificPortMappingEntry", inArg);
+                    NewInternalPort = (ushort)inArg[3].DataValue;
+                    NewInternalClient = (string)inArg[4].DataValue;
+                    NewEnabled = (bool)inArg[5].DataValue;
+                    NewPortMappingDescription = (string)inArg[6].DataValue;
+                    NewLeaseDuration = (uint)inArg[7].DataValue;
                 }
                 else
                 {

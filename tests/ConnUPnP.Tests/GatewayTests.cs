@@ -84,8 +84,9 @@ namespace Ixledor.UPnp.Tests
             int before = callbacks.Entries;
             AddPortMapping(Address, "TCP", "18080", "127.0.0.5", "8080");
             AddPortMapping(Address, "UDP", "18081", "127.0.0.6", "8081");
-            AddPortMapping(Address, "TCP", "18080", "127.0.0.7", "9090");
-            AddPortMapping(Address, "SCTP", "18082", "127.0.0.5", "8082");
+            // A second mapping of the same port, or one of another protocol, is not added, and the control point is told.
+            Assert.Throws<Xunit.Sdk.TrueException>(() => AddPortMapping(Address, "TCP", "18080", "127.0.0.7", "9090"));
+            Assert.Throws<Xunit.Sdk.TrueException>(() => AddPortMapping(Address, "SCTP", "18082", "127.0.0.5", "8082"));
             Assert.Equal(before + 2, callbacks.Entries);
 
             Dictionary<string, string> tcp = Soap(Address, "GetGenericPortMappingEntry", "NewPortMappingIndex", "0");
@@ -126,14 +127,21 @@ namespace Ixledor.UPnp.Tests
                 {
                     first.OutputDataReceived += (sender, line) => { };
                     first.BeginOutputReadLine();
-                    // Its first call starts the search, which answers in the background.
+                    // Its first call starts the search, which answers in the background; each try maps a new port.
+                    int port = 18090;
                     Assert.True(Eventually(() =>
                     {
-                        AddPortMapping(FirstAddress, "TCP", "18090", "127.0.0.5", "8090");
-                        return GetSpecificPortMappingEntry(Address, "TCP", "18090")["NewInternalPort"] == "8090";
+                        AddPortMapping(FirstAddress, "TCP", (++port).ToString(), "127.0.0.5", "8090");
+                        return GetSpecificPortMappingEntry(Address, "TCP", port.ToString())["NewInternalPort"] == "8090";
                     }));
-                    DeletePortMapping(FirstAddress, "TCP", "18090");
-                    Assert.Equal("0", GetSpecificPortMappingEntry(Address, "TCP", "18090")["NewInternalPort"]);
+                    DeletePortMapping(FirstAddress, "TCP", port.ToString());
+                    Assert.Equal("0", GetSpecificPortMappingEntry(Address, "TCP", port.ToString())["NewInternalPort"]);
+
+                    // A mapping that only the next hop holds is answered from it.
+                    AddPortMapping(Address, "UDP", "18089", "127.0.0.6", "8089");
+                    Dictionary<string, string> relayed = GetSpecificPortMappingEntry(FirstAddress, "UDP", "18089");
+                    DeletePortMapping(Address, "UDP", "18089");
+                    Assert.Equal(new[] { "8089", "127.0.0.6" }, new[] { relayed["NewInternalPort"], relayed["NewInternalClient"] });
 
                     first.StandardInput.WriteLine();
                     Assert.True(first.WaitForExit(10000));
