@@ -17,7 +17,7 @@ namespace Ixledor.UPnp
                 if ((NewProtocol.ToLower()).Equals("tcp"))
                 {
                     System.Console.WriteLine("NatUpnpCallbacks:adding tcp entry");
-                    if (WinPkLib.NAT.AddTcpPortMapping(NewRemoteHost, NewExternalPort, NewInternalPort, NewInternalClient, NewEnabled, (ulong)NewLeaseDuration))
+                    if (WinPkLib.NAT.AddTcpPortMapping(NewRemoteHost, NewExternalPort, NewInternalPort, NewInternalClient, NewEnabled, NewLeaseDuration))
                     {
                         added = true;
                         ConnUPnPService.log.Info("NatUpnpCallbacks:added");
@@ -31,7 +31,7 @@ namespace Ixledor.UPnp
                 else if ((NewProtocol.ToLower()).Equals("udp"))
                 {
                     ConnUPnPService.log.Info("NatUpnpCallbacks:adding udp entry");
-                    if (WinPkLib.NAT.AddUdpPortMapping(NewRemoteHost, NewExternalPort, NewInternalPort, NewInternalClient, NewEnabled, (ulong)NewLeaseDuration))
+                    if (WinPkLib.NAT.AddUdpPortMapping(NewRemoteHost, NewExternalPort, NewInternalPort, NewInternalClient, NewEnabled, NewLeaseDuration))
                     {
                         added = true;
                         ConnUPnPService.log.Info("NatUpnpCallbacks:added");
